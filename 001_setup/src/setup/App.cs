@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace IxvabexSetup;
+
+public partial class App : Application
+{
+}
