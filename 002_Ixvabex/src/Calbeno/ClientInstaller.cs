@@ -30,7 +30,7 @@ internal static class ClientInstaller
         get { try { return LoadManifest().TotalBytes; } catch { return 0; } }
     }
 
-    public static Task RunAsync(string destRoot, IProgress<Progress> progress, CancellationToken ct) =>
+    public static Task RunAsync(string destRoot, IProgress<Progress> progress, CancellationToken ct = default) =>
         Task.Run(() => RunCoreAsync(destRoot, progress, ct), ct);
 
     private static async Task RunCoreAsync(string destRoot, IProgress<Progress> progress, CancellationToken ct)

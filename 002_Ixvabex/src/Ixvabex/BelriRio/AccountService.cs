@@ -58,7 +58,7 @@ public sealed class AccountService : IDisposable
             JsonNode? body = await ReadAsync(response, ct);
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
-                return ErrorOf(body) == "no_such_account" ? LoginResult.NoAccount : LoginResult.WrongPassword;
+                return ErrorOf(body) == "no_such_account" ? LoginResult.NoSuchAccount : LoginResult.WrongPassword;
             }
             if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
             {
@@ -137,7 +137,7 @@ public sealed class AccountService : IDisposable
             {
                 return RegisterResult.Unreachable;
             }
-            return RegisterResult.Ok;
+            return RegisterResult.Created;
         }
         catch
         {
