@@ -16,8 +16,10 @@ public sealed class AccountService : IDisposable
     {
         int port = accountPort > 0 ? accountPort : 12001;
         string h = string.IsNullOrWhiteSpace(host) ? "127.0.0.1" : host.Trim();
+        // Passwords leave this PC only over TLS; the local stack answers plain HTTP.
+        string scheme = new LauncherSettings { ServerHost = h }.IsLocalServer() ? "http" : "https";
         _http.Dispose();
-        _http = NewClient($"http://{h}:{port}");
+        _http = NewClient($"{scheme}://{h}:{port}");
     }
 
     private static HttpClient NewClient(string baseAddress) => new HttpClient
