@@ -161,7 +161,7 @@ internal static class ClientInstaller
         var m = LoadManifest();
         var missing = new List<string>();
         var missingSounds = new List<string>();
-        int absent = 0, present = 0;
+        int wrongSize = 0, present = 0;
         long missingBytes = 0;
         // Hashes are expensive over the whole install, so this uses the same
         // cheap size+presence check as the install itself.
@@ -170,7 +170,7 @@ internal static class ClientInstaller
             var path = Path.Combine(destRoot, f.Path.Replace('/', Path.DirectorySeparatorChar));
             if (IsPresent(path, f)) { present++; continue; }
             var onDisk = File.Exists(path) ? new FileInfo(path).Length : -1;
-            if (onDisk >= 0) absent++;   // a leftover of a different size
+            if (onDisk >= 0) wrongSize++;   // a leftover of a different size
             missing.Add(f.Path);
             missingBytes += f.Size;
             if (IsSound(f.Path)) missingSounds.Add(f.Path);
@@ -179,7 +179,7 @@ internal static class ClientInstaller
         var stubOk = File.Exists(stub) && new FileInfo(stub).Length > 0;
         var wads = WadPatcher.Verify(destRoot);
 
-        return new VerifyReport(present, missing.Count - absent, absent, m.Files.Count,
+        return new VerifyReport(present, missing.Count - wrongSize, wrongSize, m.Files.Count,
             missingBytes, missingSounds.Count, wads.Expected, wads.Applied, stubOk,
             missingSounds, wads.Missing, missing);
     }
@@ -377,8 +377,8 @@ internal static class ClientInstaller
             stream.ReadTimeout = 10000;
             stream.WriteTimeout = 10000;
 
-            var (magic, n, c, body) = await ReadPacketAsync(stream, ct);
-            if (!n || c != 0 || body.Length < 14) return null;
+            var (magic, control, opcode, body) = await ReadPacketAsync(stream, ct);
+            if (!control || opcode != 0 || body.Length < 14) return null;
 
             // Echo the values from the server's hello back in the opcode-5 reply.
             ushort intach = BitConverter.ToUInt16(body, 0);
@@ -393,29 +393,29 @@ internal static class ClientInstaller
             BitConverter.TryWriteBytes(ping.AsSpan(14, 2), intach);
             await stream.WriteAsync(Packet(true, 5, ping.Concat(new byte[1]).ToArray()), ct);
 
-            var out_ = new List<byte>();
-            out_.AddRange(BitConverter.GetBytes(0));      // chkaccflag
-            out_.AddRange(PackStr(""));                   // valkey
-            out_.AddRange(BitConverter.GetBytes(0));      // os = 0
-            out_.AddRange(BitConverter.GetBytes(0));      // build
-            out_.AddRange(BitConverter.GetBytes(0));      // flags
-            out_.AddRange(BitConverter.GetBytes(0));      // lostpassword
-            out_.AddRange(PackStr(""));                   // game
-            out_.AddRange(PackStr(""));                   // username
-            out_.AddRange(PackStr(""));                   // password
-            out_.AddRange(PackStr("English"));            // region
-            var check = new byte[4 + out_.Count];
+            var payload = new List<byte>();
+            payload.AddRange(BitConverter.GetBytes(0));      // chkaccflag
+            payload.AddRange(PackStr(""));                   // valkey
+            payload.AddRange(BitConverter.GetBytes(0));      // os = 0
+            payload.AddRange(BitConverter.GetBytes(0));      // build
+            payload.AddRange(BitConverter.GetBytes(0));      // flags
+            payload.AddRange(BitConverter.GetBytes(0));      // lostpassword
+            payload.AddRange(PackStr(""));                   // game
+            payload.AddRange(PackStr(""));                   // username
+            payload.AddRange(PackStr(""));                   // password
+            payload.AddRange(PackStr("English"));            // region
+            var check = new byte[4 + payload.Count];
             check[0] = 8; check[1] = 2;
-            BitConverter.TryWriteBytes(check.AsSpan(2, 2), (ushort)(out_.Count + 4));
-            out_.CopyTo(check, 4);
+            BitConverter.TryWriteBytes(check.AsSpan(2, 2), (ushort)(payload.Count + 4));
+            payload.CopyTo(check, 4);
             await stream.WriteAsync(Packet(false, 0, check.Concat(new byte[1]).ToArray()), ct);
 
             // Drain replies until the patch info answer lands.
             for (int i = 0; i < 6; i++)
             {
-                var (m, nn, cc, bd) = await ReadPacketAsync(stream, ct);
-                if (nn || bd.Length < 4 || bd[0] != 8 || bd[1] != 2) continue;
-                var pl = bd.AsSpan(4);
+                var (_, replyControl, _, reply) = await ReadPacketAsync(stream, ct);
+                if (replyControl || reply.Length < 4 || reply[0] != 8 || reply[1] != 2) continue;
+                var pl = reply.AsSpan(4);
                 int o = 4;
                 (_, o) = ReadStr(pl, o);   // uprefix
                 o += 16;                   // latest_exe_timestamp, latest_exe_filesize

@@ -81,7 +81,7 @@ public sealed class LauncherSettings
     public static string? FindClientRoot()
     {
         var launcherDir = AppContext.BaseDirectory;
-        var programData = Path.Combine(
+        var appData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Ixvabex");
 
@@ -90,8 +90,8 @@ public sealed class LauncherSettings
                 Path.Combine(launcherDir, "Client"),
                 Path.GetFullPath(Path.Combine(launcherDir, "..")),
                 Path.GetFullPath(Path.Combine(launcherDir, "..", "Client")),
-                programData,
-                Path.Combine(programData, "Client"),
+                appData,
+                Path.Combine(appData, "Client"),
                 DefaultClientRoot,
                 OfficialClientRoot,
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
