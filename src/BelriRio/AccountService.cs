@@ -7,14 +7,14 @@ namespace BelriRio;
 
 public sealed class AccountService : IDisposable
 {
-    private HttpClient _http = NewClient("http://127.0.0.1:12001");
+    private HttpClient _http = NewClient($"http://127.0.0.1:{LauncherSettings.DefaultAccountPort}");
 
     public static string HashPassword(string password) =>
         Convert.ToBase64String(System.Security.Cryptography.SHA512.HashData(Encoding.UTF8.GetBytes(password)));
 
     public void UseServer(string host, int accountPort)
     {
-        int port = accountPort > 0 ? accountPort : 12001;
+        int port = accountPort > 0 ? accountPort : LauncherSettings.DefaultAccountPort;
         string h = string.IsNullOrWhiteSpace(host) ? "127.0.0.1" : host.Trim();
         // Passwords leave this PC only over TLS; the local stack answers plain HTTP.
         string scheme = new LauncherSettings { ServerHost = h }.IsLocalServer() ? "http" : "https";
