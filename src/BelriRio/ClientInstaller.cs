@@ -109,7 +109,7 @@ internal static class ClientInstaller
                         copied => { lock (inFlight) inFlight[file.Path] = copied; ReportProgress(file.Path); }).ConfigureAwait(false);
                     Interlocked.Add(ref done, file.Size);
                 }
-                catch (Exception) when (!IsRequired(file.Path))
+                catch (Exception) when (!IsRequired(file.Path) && !ct.IsCancellationRequested)
                 {
                     // An optional file that cannot be fetched does not stop the
                     // run; Inspect still reports it as missing afterwards.
@@ -313,6 +313,8 @@ internal static class ClientInstaller
         var part = dest + ".part";
         long have = File.Exists(part) ? new FileInfo(part).Length : 0;   // resume point
         if (have > expected) { File.Delete(part); have = 0; }
+        // A whole .part whose move was cut short needs no request: a range past its end is refused.
+        if (have == expected && expected > 0) { if (File.Exists(dest)) File.Delete(dest); File.Move(part, dest); return; }
 
         const int maxAttempts = 8;
         for (int attempt = 0; attempt < maxAttempts; attempt++)
@@ -455,7 +457,10 @@ internal static class ClientInstaller
         int got = 0;
         while (got < n)
         {
-            int r = await stream.ReadAsync(buf.AsMemory(got, n - got), ct);
+            // ReadTimeout holds only for synchronous reads, so each read gets it as a token.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(stream.ReadTimeout);
+            int r = await stream.ReadAsync(buf.AsMemory(got, n - got), timeout.Token);
             if (r == 0) throw new IOException("closed");
             got += r;
         }

@@ -142,6 +142,7 @@ public partial class MainWindow : Window
                 Show();
                 StatusText.Text = "The game was closed.";
             }
+            process?.Dispose();
         }
         finally
         {

@@ -248,6 +248,10 @@ public sealed class StackService
                     {
                         // It may have exited on its own between the two reads.
                     }
+                    finally
+                    {
+                        old.Dispose();
+                    }
                 }
             }
 
@@ -265,14 +269,7 @@ public sealed class StackService
                 return (ClientLaunch.Failed, null);
             }
 
-            if (!TryPrepareLaunchExe(clientRoot, out string launchExe, out string prepareError))
-            {
-                _log(prepareError);
-                return (ClientLaunch.Failed, null);
-            }
-
-            exe = launchExe;
-
+            // Patched before the launch exe is prepared, so a copy made in place of a link carries the patches.
             try
             {
                 string clientExe = ClientExe(clientRoot);
@@ -283,6 +280,14 @@ public sealed class StackService
             {
                 _log("Could not skip the startup screens: " + ex.Message);
             }
+
+            if (!TryPrepareLaunchExe(clientRoot, out string launchExe, out string prepareError))
+            {
+                _log(prepareError);
+                return (ClientLaunch.Failed, null);
+            }
+
+            exe = launchExe;
 
             if (patch)
                 ApplyWadPatchAsync(clientRoot, ct).GetAwaiter().GetResult();
@@ -459,7 +464,8 @@ public sealed class StackService
     public void FocusClient()
     {
         RenameClientWindows();
-        foreach (Process p in ClientProcesses())
+        Process[] running = ClientProcesses();
+        foreach (Process p in running)
         {
             try
             {
@@ -479,11 +485,13 @@ public sealed class StackService
             }
             break;
         }
+        foreach (Process p in running)
+            p.Dispose();
     }
 
     /// <summary>Every game copy, under either process name.</summary>
     private static Process[] ClientProcesses()
-        => EnumerateClientProcesses().Where(p => !p.HasExited).ToArray();
+        => EnumerateClientProcesses().Where(p => { if (!p.HasExited) return true; p.Dispose(); return false; }).ToArray();
 
     /// <summary>
     /// Lazily enumerates the game copies under either process name.
@@ -754,7 +762,8 @@ public sealed class StackService
         proc.Start();
         proc.BeginOutputReadLine();
         proc.BeginErrorReadLine();
-        await proc.WaitForExitAsync(ct);
+        try { await proc.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { proc.Kill(entireProcessTree: true); throw; }
         return (proc.ExitCode, lines);
     }
 
