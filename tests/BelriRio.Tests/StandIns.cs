@@ -55,22 +55,37 @@ internal static class StandIns
     /// names, which StopAll's Windows names do not find.</summary>
     public static void StopStubs()
     {
-        foreach (string dir in Directory.GetDirectories("/proc"))
+        foreach (int pid in ProcessIds(Root))
         {
             try
             {
-                if (int.TryParse(Path.GetFileName(dir), out int pid)
-                    && File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(Root))
-                {
-                    using var process = Process.GetProcessById(pid);
-                    process.Kill();
-                    process.WaitForExit(5000);
-                }
+                using var process = Process.GetProcessById(pid);
+                process.Kill();
+                process.WaitForExit(5000);
             }
             catch
             {
                 // Gone already.
             }
+        }
+    }
+
+    /// <summary>The processes whose command line holds the given text.</summary>
+    public static IEnumerable<int> ProcessIds(string commandLinePart)
+    {
+        foreach (string dir in Directory.GetDirectories("/proc"))
+        {
+            string commandLine;
+            try
+            {
+                commandLine = File.ReadAllText(Path.Combine(dir, "cmdline"));
+            }
+            catch
+            {
+                continue;   // Gone already, or not a process.
+            }
+            if (int.TryParse(Path.GetFileName(dir), out int pid) && commandLine.Contains(commandLinePart))
+                yield return pid;
         }
     }
 
